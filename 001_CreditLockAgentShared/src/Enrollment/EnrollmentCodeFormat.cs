@@ -17,7 +17,7 @@ public static class EnrollmentCodeFormat
 
         var builder = new StringBuilder(24);
         // Everything that is not a hex digit is dropped, so spaces, dashes and other letters are
-        // ignored. For example, "abcd1234 ef56-7890 1122334455667788" becomes
+        // ignored. For example, "abcd1234 ef56-7890 11223344" becomes
         // "ABCD1234-EF567890-11223344".
         foreach (var c in raw)
         {
