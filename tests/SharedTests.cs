@@ -25,9 +25,10 @@ public sealed class SharedTests : IDisposable
     public void Dispose()
     {
         Directory.Delete(_dataDir, recursive: true);
-        if (Directory.Exists(BrandingStore.BrandingDirectory))
+        var data = Path.GetDirectoryName(BrandingStore.BrandingDirectory)!;
+        if (Directory.Exists(data))
         {
-            Directory.Delete(BrandingStore.BrandingDirectory, recursive: true);
+            Directory.Delete(data, recursive: true);
         }
     }
 

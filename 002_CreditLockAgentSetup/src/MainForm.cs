@@ -65,8 +65,8 @@ public sealed class MainForm : Form
         };
         _companyName = new Label
         {
-            Location = new Point(338, 74),
-            Width = 268,
+            Location = new Point(438, 74),
+            Width = 168,
             Height = 20,
             TextAlign = ContentAlignment.MiddleRight,
             ForeColor = Color.FromArgb(190, 205, 220),
@@ -231,6 +231,8 @@ public sealed class MainForm : Form
 
         _companyName.Text = branding.CompanyName;
         _companyName.Visible = true;
+        // The hint label, added earlier, would lie over the name.
+        _companyName.BringToFront();
 
         // A null or empty logo leaves any earlier image and its visibility as they were.
         if (branding.LogoBytes is { Length: > 0 })
