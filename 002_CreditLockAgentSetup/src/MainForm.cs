@@ -239,9 +239,9 @@ public sealed class MainForm : Form
         {
             try
             {
-                // The stream is disposed at the end of this block, so Image.FromStream must fully
-                // load the image before that happens.
-                using var stream = new MemoryStream(branding.LogoBytes);
+                // GDI+ reads the stream for the image's whole lifetime, so it is left open; it holds
+                // only the managed bytes and goes with the image.
+                var stream = new MemoryStream(branding.LogoBytes);
                 // Disposes the previous image before replacing it, so repeated calls do not leak
                 // GDI handles.
                 _companyLogo.Image?.Dispose();
