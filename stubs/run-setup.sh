@@ -7,7 +7,7 @@ root="$(cd "$(dirname "$0")/.." && pwd)"
 dotnet build "$root/CreditLock.Agent.slnx" -nologo -v q
 
 work="$(mktemp -d /tmp/creditlock-setup.XXXXXX)"
-cp -r "$root/002_CreditLockAgentSetup/bin/Debug/net48/." "$work"
+cp -r "$root/CreditLock.Agent.Setup/bin/Debug/net48/." "$work"
 cp "$root/stubs/setup.config.json" "$work"
 code="$(sed -n 's/.*"EnrollmentCode": *"\([^"]*\)".*/\1/p' "$root/stubs/setup.config.json")"
 
