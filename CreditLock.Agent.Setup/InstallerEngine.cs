@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.Net.Http;
 using System.Net.Http.Json;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 using CreditLock.Agent.Shared.Branding;
 using CreditLock.Agent.Shared.Crypto;
 using CreditLock.Agent.Shared.Models;
@@ -14,31 +15,31 @@ namespace CreditLock.Agent.Setup;
 /// </summary>
 internal sealed class SetupConfig
 {
-    [System.Text.Json.Serialization.JsonPropertyName("ApiBaseUrl")]
+    [JsonPropertyName("ApiBaseUrl")]
     public string ApiBaseUrl { get; set; } = "https://panel.example/api";
 
-    [System.Text.Json.Serialization.JsonPropertyName("WsBaseUrl")]
+    [JsonPropertyName("WsBaseUrl")]
     public string WsBaseUrl { get; set; } = "wss://panel.example";
 
-    [System.Text.Json.Serialization.JsonPropertyName("CommandSigningSecret")]
+    [JsonPropertyName("CommandSigningSecret")]
     public string CommandSigningSecret { get; set; } = "";
 
-    [System.Text.Json.Serialization.JsonPropertyName("AdminEmail")]
+    [JsonPropertyName("AdminEmail")]
     public string AdminEmail { get; set; } = "";
 
-    [System.Text.Json.Serialization.JsonPropertyName("EnrollmentCode")]
+    [JsonPropertyName("EnrollmentCode")]
     public string EnrollmentCode { get; set; } = "";
 
-    [System.Text.Json.Serialization.JsonPropertyName("InstallToken")]
+    [JsonPropertyName("InstallToken")]
     public string InstallToken { get; set; } = "";
 }
 
 internal sealed class LoginResponse
 {
-    [System.Text.Json.Serialization.JsonPropertyName("accessToken")]
+    [JsonPropertyName("accessToken")]
     public string? AccessToken { get; set; }
 
-    [System.Text.Json.Serialization.JsonPropertyName("access_token")]
+    [JsonPropertyName("access_token")]
     public string? AccessTokenSnake { get; set; }
 
     /// <summary>
@@ -50,37 +51,37 @@ internal sealed class LoginResponse
 
 internal sealed class EnrollmentCodeResponse
 {
-    [System.Text.Json.Serialization.JsonPropertyName("code")]
+    [JsonPropertyName("code")]
     public string? Code { get; set; }
 
-    [System.Text.Json.Serialization.JsonPropertyName("id")]
+    [JsonPropertyName("id")]
     public string? Id { get; set; }
 }
 
 internal sealed class IdentityResponse
 {
-    [System.Text.Json.Serialization.JsonPropertyName("company")]
+    [JsonPropertyName("company")]
     public CompanyIdentity? Company { get; set; }
 }
 
 internal sealed class CompanyIdentity
 {
-    [System.Text.Json.Serialization.JsonPropertyName("name")]
+    [JsonPropertyName("name")]
     public string? Name { get; set; }
 
-    [System.Text.Json.Serialization.JsonPropertyName("tradeName")]
+    [JsonPropertyName("tradeName")]
     public string? TradeName { get; set; }
 
-    [System.Text.Json.Serialization.JsonPropertyName("contactName")]
+    [JsonPropertyName("contactName")]
     public string? ContactName { get; set; }
 
-    [System.Text.Json.Serialization.JsonPropertyName("logoUrl")]
+    [JsonPropertyName("logoUrl")]
     public string? LogoUrl { get; set; }
 
-    [System.Text.Json.Serialization.JsonPropertyName("companyName")]
+    [JsonPropertyName("companyName")]
     public string? CompanyName { get; set; }
 
-    [System.Text.Json.Serialization.JsonPropertyName("companyLogoUrl")]
+    [JsonPropertyName("companyLogoUrl")]
     public string? CompanyLogoUrl { get; set; }
 
     /// <summary>
