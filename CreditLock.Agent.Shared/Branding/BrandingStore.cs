@@ -115,7 +115,6 @@ public static class BrandingStore
             // number stays on disk and the download is retried next time.
             await SaveLogoAsync(bytes, ct).ConfigureAwait(false);
             SaveMeta(branding);
-            return;
         }
         catch
         {
